@@ -1,0 +1,24 @@
+/// <summary>
+/// Process exit codes. Zero is success, unknown failures are -1, and each value is returned as-is
+/// by Main.
+/// </summary>
+enum ReturnCodes
+{
+    errSuccess = 0,
+    errUnknown = -1,
+    errPathTooLong = 1,
+    errBadStartDir = 2,
+    errCannotCreateXMLOut = 3,
+    errInvalidCommandline = 4,
+    errCannotOpenFile = 5,
+    errSecurity = 6,
+    /// <summary>
+    /// Reported only after every entry has been checked.
+    /// </summary>
+    errVerficationBadFile = 7,
+    errInputXMLMissing = 8,
+    errIOException = 9,
+    errUnauthorizedAccess = 10,
+    errInputFileMissing = 11,
+    errChilkatLibMissing = 12
+}
