@@ -13,4 +13,13 @@ enum ReturnCodes : int
     errInvalidCommandline   = 4,
     errCannotOpenFile       = 5,
     errSecurity             = 6, 
+    /// <summary>
+    /// Reported only after every entry has been checked.
+    /// </summary>
+    errVerficationBadFile   = 7,
+    errInputXMLMissing      = 8,
+    errIOException          = 9,
+    errUnauthorizedAccess   = 10,
+    errInputFileMissing     = 11,
+    errChilkatLibMissing    = 12,
 }
