@@ -155,7 +155,7 @@ namespace MD5_Checksum
                          // plus one separator is stripped so the stored name matches the relative
                          // form written during generation. For example, startDir "C:\data" and
                          // filePath "C:\data\a\b.txt" give "a\b.txt".
-                         writtenPath = writtenPath.Substring(startDir.Length + 1);
+                         writtenPath = writtenPath.Substring(Path.TrimEndingDirectorySeparator(startDir).Length + 1);
                      }
                      else
                      {
@@ -333,9 +333,9 @@ namespace MD5_Checksum
             //get base directory length
             int baseLen = baseDir.Length;
             // The base length is grown by one to skip the separator after baseDir. For "C:\data"
-            // (length 7), "C:\data\x.txt" yields "x.txt". A base already ending in '\' is left as
-            // is.
-            if (baseDir[baseDir.Length - 1] != '\\')
+            // (length 7), "C:\data\x.txt" yields "x.txt". A base already ending in a separator is
+            // left as is.
+            if (baseDir[baseDir.Length - 1] != Path.DirectorySeparatorChar)
                 baseLen++;
 
 

@@ -1,11 +1,11 @@
 /*
  * Parses command-line flags into a start folder, an output path and a recursion switch, then walks
- * the folder depth-first and writes one FILE_ENTRY per file inside an FCIV root element. Every
- * file is hashed with a single shared MD5 instance. ProcessDirectory calls itself for each
- * subfolder and shares the writer, the base directory and a running file counter by reference. An
- * error on a file becomes a ReturnCodes value that is passed back up, and Main maps exceptions to
- * codes. After the writer is closed, any failure deletes the output file, and the code is returned
- * as the exit status.
+ * the folder depth-first and writes one FILE_ENTRY per file, the output file aside, inside an FCIV
+ * root element. Every file is hashed with a single shared MD5 instance. ProcessDirectory calls
+ * itself for each subfolder and shares the writer, the base directory and a running file counter
+ * by reference. An error on a file becomes a ReturnCodes value that is passed back up, and Main
+ * maps exceptions to codes. After the writer is closed, any failure deletes the output file, and
+ * the code is returned as the exit status.
  */
 using System;
 using System.Xml;
@@ -135,16 +135,19 @@ namespace MD5_Checksum
             string filechecksum;
             string filename;
             // Index where the relative name starts: for baseDir "C:\data" (length 7) the separator
-            // is also skipped, so "C:\data\sub\a.txt" becomes "sub\a.txt"; for a root such as
-            // "C:\" no extra character is skipped.
+            // is also skipped, so "C:\data\sub\a.txt" becomes "sub\a.txt"; for a baseDir already
+            // ending in a separator, such as "C:\", no extra character is skipped.
             int relDirIndex = baseDir.Length;
-            if (baseDir.ToCharArray()[baseDir.Length - 1] != '\\') relDirIndex++;
+            if (baseDir.ToCharArray()[baseDir.Length - 1] != Path.DirectorySeparatorChar) relDirIndex++;
             ReturnCodes retCode;
             
             // Files of this folder are written before any subfolder is entered, so entries come
             // out folder by folder in depth-first order.
             foreach (string file in Directory.GetFiles(directory))
             {
+                // The output file is open for writing during the walk, so it is not listed.
+                if (file == xmlPath) continue;
+
                 // fileCounter is shared across all recursion levels, so progress lines appear at
                 // every 50th file overall (50, 100, ...), not per folder.
                 fileCounter++;
@@ -169,6 +172,12 @@ namespace MD5_Checksum
                     goto Error;
                 }
                 catch (IOException)
+                {
+                    System.Console.WriteLine("Error - cannot open file: \"{0}\".", path);
+                    retCode = ReturnCodes.errCannotOpenFile;
+                    goto Error;
+                }
+                catch (UnauthorizedAccessException)
                 {
                     System.Console.WriteLine("Error - cannot open file: \"{0}\".", path);
                     retCode = ReturnCodes.errCannotOpenFile;

@@ -12,6 +12,11 @@ namespace MD5_Checksum.Tests
 
             Assert.Equal(0, code);
             Assert.Equal(new[] { "a.txt " + EmptyMd5, "sub/b.txt " + AbcMd5 }, Entries(manifest));
+
+            // A start folder typed with a trailing separator, holding the manifest it writes.
+            string inside = Path.Combine(scan, "manifest.xml");
+            Assert.Equal(0, RunMain("MD5_Checksum", "-startDir", scan + "/", "-xmlPath", inside).code);
+            Assert.Equal(new[] { "a.txt " + EmptyMd5, "sub/b.txt " + AbcMd5 }, Entries(inside));
         }
 
         [Fact]

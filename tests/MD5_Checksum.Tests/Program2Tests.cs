@@ -51,17 +51,21 @@ namespace MD5_Checksum.Tests
             program.GetField("chilkatMd5", BindingFlags.NonPublic | BindingFlags.Static)
                 .SetValue(null, new Chilkat.Crypt2 { HashAlgorithm = "md5" });
             string inside = Path.Combine(scan, "manifest.xml");
-            object code;
-            using (XmlWriter writer = XmlWriter.Create(inside))
+            // The second start folder is typed with a trailing separator.
+            foreach (string startDir in new[] { scan, scan + "/" })
             {
-                writer.WriteStartElement("FCIV");
-                code = program.GetMethod("ProcessDirectory", BindingFlags.NonPublic | BindingFlags.Static)
-                    .Invoke(null, new object[] { writer, scan, scan, inside, true, 0 });
-                writer.WriteEndElement();
-            }
+                object code;
+                using (XmlWriter writer = XmlWriter.Create(inside))
+                {
+                    writer.WriteStartElement("FCIV");
+                    code = program.GetMethod("ProcessDirectory", BindingFlags.NonPublic | BindingFlags.Static)
+                        .Invoke(null, new object[] { writer, startDir, startDir, inside, true, 0 });
+                    writer.WriteEndElement();
+                }
 
-            Assert.Equal(0, Convert.ToInt32(code));
-            Assert.Equal(new[] { "a.txt " + EmptyMd5, "sub/b.txt " + AbcMd5 }, Entries(inside));
+                Assert.Equal(0, Convert.ToInt32(code));
+                Assert.Equal(new[] { "a.txt " + EmptyMd5, "sub/b.txt " + AbcMd5 }, Entries(inside));
+            }
         }
     }
 }
