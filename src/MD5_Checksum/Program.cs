@@ -171,13 +171,7 @@ namespace MD5_Checksum
                     retCode = ReturnCodes.errPathTooLong;
                     goto Error;
                 }
-                catch (IOException)
-                {
-                    System.Console.WriteLine("Error - cannot open file: \"{0}\".", path);
-                    retCode = ReturnCodes.errCannotOpenFile;
-                    goto Error;
-                }
-                catch (UnauthorizedAccessException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
                     System.Console.WriteLine("Error - cannot open file: \"{0}\".", path);
                     retCode = ReturnCodes.errCannotOpenFile;
