@@ -138,7 +138,7 @@ namespace MD5_Checksum
             // is also skipped, so "C:\data\sub\a.txt" becomes "sub\a.txt"; for a baseDir already
             // ending in a separator, such as "C:\", no extra character is skipped.
             int relDirIndex = baseDir.Length;
-            if (baseDir.ToCharArray()[baseDir.Length - 1] != Path.DirectorySeparatorChar) relDirIndex++;
+            if (baseDir[baseDir.Length - 1] != Path.DirectorySeparatorChar) relDirIndex++;
             ReturnCodes retCode;
             
             // Files of this folder are written before any subfolder is entered, so entries come
@@ -220,8 +220,7 @@ namespace MD5_Checksum
                 byte[] hash = md5.ComputeHash(fs);
 
                 // Convert the hash to a Base64 string
-                string hashStringUrlSafe = Convert.ToBase64String(hash);
-                return hashStringUrlSafe;
+                return Convert.ToBase64String(hash);
             }
         }
 
