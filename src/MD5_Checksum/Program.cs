@@ -240,19 +240,19 @@ namespace MD5_Checksum
 
             foreach (string arg in args)
             {
-                string rv = arg.ToLower();
+                string lowerArg = arg.ToLower();
 
-                if (rv == "-startdir")
+                if (lowerArg == "-startdir")
                 {
                     cmdLineFlag = CommandlineFlags.startDir;
                     continue;
                 }
-                else if (rv == "-xmlpath")
+                else if (lowerArg == "-xmlpath")
                 {
                     cmdLineFlag = CommandlineFlags.xmlPath;
                     continue;
                 }
-                else if (rv == "-nr")
+                else if (lowerArg == "-nr")
                 {
                     bRecursive = false;
                     continue;
